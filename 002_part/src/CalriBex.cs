@@ -189,6 +189,7 @@ namespace CalriBex
 				foreach (GridRow gr in rows)
 					if (value== gr)
 						SelectedRow= gr;
+				SelectedIndex=rows.IndexOf(SelectedRow);
 				OnSelectedIndexChanged(EventArgs.Empty);
 				this.Refresh();}
 			get{return SelectedRow;}
@@ -520,6 +521,7 @@ namespace CalriBex
 				else
 					i++;
 			}
+			SelectedIndex=rows.IndexOf(SelectedRow);
 		}
 	
 		//	simple 
@@ -546,6 +548,7 @@ namespace CalriBex
 			foreach (GridRow bro in NewRows)
 				rows.Add(bro);
 			NewRows.Clear();
+			SelectedIndex=rows.IndexOf(SelectedRow);
 			this.Refresh();
 		}
 		
@@ -751,6 +754,17 @@ namespace CalriBex
 				default:
 					break;
 			}
+		}
+
+		// under Mono the arrow keys never reach KeyDown: hand Up and Down to it here
+		protected override bool ProcessDialogKey(Keys keyData)
+		{
+			if (keyData==Keys.Up || keyData==Keys.Down)
+			{
+				CalriBex_KeyDown(this, new KeyEventArgs(keyData));
+				return true;
+			}
+			return base.ProcessDialogKey(keyData);
 		}
 
 		private void CalriBex_MouseWheel(object sender, System.Windows.Forms.MouseEventArgs e)

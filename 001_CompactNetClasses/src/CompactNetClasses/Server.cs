@@ -34,12 +34,15 @@ namespace CompactNet
 			foreach(SocketStream nextclient in clientlist) {
 				nextclient.Close();
 			}
+			clientTimer.Stop();
+			listener.Stop();
 		}
 
 		private void clientTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e) {
 			while(listener.Pending()) {
 				SocketStream client = new SocketStream(listener.AcceptTcpClient().GetStream());
 				clientcount++;
+				client.clientID = clientcount;
 				clientlist.Add(client);
 		
 				client.OnDisconnect += new EventHandler(client_OnDisconnect);
@@ -54,7 +57,7 @@ namespace CompactNet
 			clientlist.Remove(client);
 		}
 
-		private void SendAll(Packet p) {
+		public void SendAll(Packet p) {
 			byte[] b = p.ToWire();
 			foreach(SocketStream cs in clientlist) {
 				cs.Send(b);
