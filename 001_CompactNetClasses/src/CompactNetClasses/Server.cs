@@ -41,6 +41,8 @@ namespace CompactNet
 		private void clientTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e) {
 			while(listener.Pending()) {
 				SocketStream client = new SocketStream(listener.AcceptTcpClient().GetStream());
+				// its reads wait until the client is numbered and handed on
+				Monitor.Enter(client);
 				clientcount++;
 				client.clientID = clientcount;
 				clientlist.Add(client);
@@ -49,6 +51,7 @@ namespace CompactNet
 				if(OnClientConnected != null) {
 					OnClientConnected(this,new ClientEventArgs(client));
 				}
+				Monitor.Exit(client);
 			}
 		}
 		
@@ -478,6 +481,7 @@ namespace CompactNet
 					return;
 				}
 				
+				lock(this) {}
 				Packet p = new Packet(this.clientID,this.buffer);
 				if(OnDataReceived != null) {
 					OnDataReceived(this,new PacketEventArgs(p));
