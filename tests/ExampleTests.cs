@@ -1,5 +1,8 @@
+using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using System.Windows.Forms;
 using CalriBex;
 using Xunit;
@@ -23,6 +26,23 @@ namespace Tests
 
 			form.Close();
 			Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
+
+			// a client that resets while the relay still writes to it: the program goes on
+			port = NetTests.FreePort();
+			Process example = Process.Start("mono", new Uri(typeof(Example.Program).Assembly.CodeBase).LocalPath + " " + port);
+			TcpClient raw = null;
+			NetTests.Wait(() => { try { raw = raw ?? new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } });
+			CompactNet.Packet big = new CompactNet.Packet(1);
+			big.AddInt(1);
+			big.AddString(new string('a', 1 << 24));
+			byte[] wire = big.ToWire();
+			raw.GetStream().Write(wire, 0, wire.Length);
+			Thread.Sleep(2000);
+			raw.Client.LingerState = new LingerOption(true, 0);
+			raw.Close();
+			Thread.Sleep(1000);
+			Assert.False(example.HasExited);
+			example.Kill();
 		}
 	}
 }

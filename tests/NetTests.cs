@@ -146,6 +146,25 @@ namespace Tests
 			Wait(() => serverGot.Count == 1);
 			Assert.Equal(10, serverGot[0].GetCommand);
 			Assert.Equal(-1, serverGot[0].GetNumeric(0));
+
+			// a size that comes before the rest of its packet
+			NetworkStream raw = new TcpClient("127.0.0.1", port).GetStream();
+			Wait(() => accepted.Count == 2);
+			raw.Write(q.ToWire(), 0, 4);
+			Thread.Sleep(200);
+			raw.Write(q.ToWire(), 4, 4);
+			Wait(() => serverGot.Count == 2);
+
+			// many packets while the client hands them out
+			for (int i = 0; i < 20000; i++)
+			{
+				Packet n = new Packet(1);
+				n.AddInt(i);
+				accepted[0].Send(n);
+			}
+			Wait(() => a.got.Count == 20001);
+			for (int i = 0; i < 20000; i++)
+				Assert.Equal(i, a.got[i + 1].GetNumeric(0));
 			server.Stop();
 		}
 
@@ -177,6 +196,16 @@ namespace Tests
 			// sending to the closed client would throw
 			server.SendAll(new Packet(6));
 			Wait(() => b.got.Count == 1);
+
+			// a peer that closes in the middle of a packet
+			TcpClient raw = new TcpClient("127.0.0.1", port);
+			Wait(() => accepted.Count == 3);
+			bool cut = false;
+			accepted[2].OnDisconnect += delegate { cut = true; };
+			raw.GetStream().Write(new byte[] { 0, 0, 0, 10, 1, 2, 3 }, 0, 7);
+			raw.Close();
+			Wait(() => cut);
+
 			server.Stop();
 		}
 
@@ -189,6 +218,17 @@ namespace Tests
 			server.Stop();
 			Wait(() => a.closed);
 			Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
+
+			// a stop while clients are closing
+			server = new Server();
+			accepted.Clear();
+			StartServer();
+			List<TcpClient> peers = new List<TcpClient>();
+			for (int i = 0; i < 100; i++)
+				peers.Add(new TcpClient("127.0.0.1", port));
+			Wait(() => accepted.Count == 100);
+			new Thread(() => peers.ForEach(p => p.Close())).Start();
+			server.Stop();
 		}
 	}
 }

@@ -237,16 +237,19 @@ namespace CalriBex
 			int xpos,ypos,tw;
 			Brush texts = new SolidBrush(this.ForeColor);
 			Brush headertexts =new SolidBrush(myheaderfontcolor);
+			Brush headerback = new SolidBrush(HeaderColor);
+			Brush back = new SolidBrush(this.BackColor);
 			Pen grids = new Pen(mygridcolor );
+			Pen border = new Pen(Color.Gray, 1);
 			
 			// draw on a graphics object
 			Graphics g = this.CreateGraphics();
 			
 			//	Paint background
-			g.FillRectangle(new SolidBrush(this.BackColor),0,0,this.Width,this.Height);
+			g.FillRectangle(back,0,0,this.Width,this.Height);
 			
 			// draw a line around
-			g.DrawRectangle(new Pen(Color.Gray, 1), 0, 0, this.Width, this.Height);
+			g.DrawRectangle(border, 0, 0, this.Width, this.Height);
 
 			//	Draw Header
 			xpos = 0;
@@ -257,7 +260,7 @@ namespace CalriBex
 				tw = co.Width;
 				if (myshowheader)
 				{
-					g.FillRectangle(new SolidBrush(HeaderColor),xpos-hpos+1,1,tw-1,mydefaultheight-1);
+					g.FillRectangle(headerback,xpos-hpos+1,1,tw-1,mydefaultheight-1);
 					g.DrawString(co.header, myheaderfont, headertexts, new Rectangle(xpos-hpos+3, 3, tw-6, mydefaultheight-6));
 				}
 				// compute right side of header column
@@ -320,10 +323,11 @@ namespace CalriBex
 
 				//Fill the background with normal(or reversed selected) color
 				if (roword != Color.Empty)
+					using (Brush rowback = new SolidBrush (roword))
 					if (myshowgrids)
-						g.FillRectangle(new SolidBrush (roword), 1, ypos+1, tw-2, trh-1);
+						g.FillRectangle(rowback, 1, ypos+1, tw-2, trh-1);
 					else
-					    g.FillRectangle(new SolidBrush (roword), 1, ypos+3, tw-2, trh-6);
+					    g.FillRectangle(rowback, 1, ypos+3, tw-2, trh-6);
 				
 				// paint  a cell at a time
 				xpos = 0;
@@ -352,7 +356,8 @@ namespace CalriBex
 
 						}
 						// Fill item
-						g.FillRectangle(new SolidBrush (itemcolor), colbounds);
+						using (Brush cellback = new SolidBrush (itemcolor))
+							g.FillRectangle(cellback, colbounds);
 					}
 
 					// cell text
@@ -362,6 +367,8 @@ namespace CalriBex
 					xpos += co.Width;
 					columnindex++;
 				}
+				if (text != texts)
+					text.Dispose();
 				
 				// next row
 				ypos += trh;
@@ -375,9 +382,16 @@ namespace CalriBex
 
 			// fill left over white
 			if (myshowgrids)
-				g.FillRectangle(new SolidBrush(this.BackColor),1 ,ypos+1,this.Width,this.Height-ypos);
+				g.FillRectangle(back,1 ,ypos+1,this.Width,this.Height-ypos);
 			else
-				g.FillRectangle(new SolidBrush(this.BackColor),1 ,ypos+3,this.Width,this.Height-ypos);
+				g.FillRectangle(back,1 ,ypos+3,this.Width,this.Height-ypos);
+			g.Dispose();
+			texts.Dispose();
+			headertexts.Dispose();
+			headerback.Dispose();
+			back.Dispose();
+			grids.Dispose();
+			border.Dispose();
 			this.ResumeLayout();
 		}
 
@@ -648,8 +662,7 @@ namespace CalriBex
 			if (clickY <= myheights)
 				return;
 			
-			Graphics g = this.CreateGraphics();
-
+			using (Graphics g = this.CreateGraphics())
 			foreach(GridRow gr in rows)
 			{
 				if (i>0)

@@ -13,7 +13,7 @@ namespace CompactNet
 		public event ClientEventHandler OnConnected;
 		public event DataEventHandler OnDataReceived;
 		
-		ArrayList Packets = new ArrayList();
+		ArrayList Packets = ArrayList.Synchronized(new ArrayList());
 		
 		private TcpClient myclient;
 		private NetworkStream mystream;

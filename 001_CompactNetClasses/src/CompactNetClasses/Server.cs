@@ -17,7 +17,7 @@ namespace CompactNet
 		
 		public event ClientEventHandler OnClientConnected;
 
-		private ArrayList clientlist = new ArrayList();
+		private ArrayList clientlist = ArrayList.Synchronized(new ArrayList());
 		public Server() {
 			clientcount=0;
 		}
@@ -31,7 +31,7 @@ namespace CompactNet
 		}
 		
 		public void Stop() {
-			foreach(SocketStream nextclient in clientlist) {
+			foreach(SocketStream nextclient in clientlist.ToArray()) {
 				nextclient.Close();
 			}
 			clientTimer.Stop();
@@ -62,7 +62,7 @@ namespace CompactNet
 
 		public void SendAll(Packet p) {
 			byte[] b = p.ToWire();
-			foreach(SocketStream cs in clientlist) {
+			foreach(SocketStream cs in clientlist.ToArray()) {
 				cs.Send(b);
 			}
 
@@ -436,9 +436,7 @@ namespace CompactNet
 				
 				int howmuch=0;
 				try{
-					if(n.DataAvailable) {
-						howmuch = n.EndRead(ar);
-					}
+					howmuch = n.EndRead(ar);
 				} catch {}
 				if(howmuch == 0) {
 					Disconnect();
@@ -475,6 +473,10 @@ namespace CompactNet
 			try {
 				NetworkStream n = (NetworkStream)ar.AsyncState;
 				int howmuch = n.EndRead(ar);
+				if(howmuch == 0) {
+					Disconnect();
+					return;
+				}
 				this.sizeread+=howmuch;
 				if(this.sizeread < this.msgsize) {
 					n.BeginRead(this.buffer,this.sizeread,this.msgsize-this.sizeread, AsyncMsgReader, n);
@@ -512,7 +514,10 @@ namespace CompactNet
 		public void DataSent(IAsyncResult ar)
 		{
 			NetworkStream s = (NetworkStream)ar.AsyncState;
-			s.EndWrite(ar);
+			// a broken connection is reported by the read that fails on it
+			try {
+				s.EndWrite(ar);
+			} catch {}
 		}
 		
 
