@@ -150,9 +150,10 @@ namespace Tests
 			// a size that comes before the rest of its packet
 			NetworkStream raw = new TcpClient("127.0.0.1", port).GetStream();
 			Wait(() => accepted.Count == 2);
-			raw.Write(q.ToWire(), 0, 4);
+			byte[] wire = q.ToWire();
+			raw.Write(wire, 0, 4);
 			Thread.Sleep(200);
-			raw.Write(q.ToWire(), 4, 4);
+			raw.Write(wire, 4, wire.Length - 4);
 			Wait(() => serverGot.Count == 2);
 
 			// many packets while the client hands them out
