@@ -143,7 +143,7 @@ namespace CalriBex
 			get{return myheadercolor;}
 		}
 
-		private Font myheaderfont=new Font("Microsoft Sans Serif", (float) 10, FontStyle.Bold);
+		private Font myheaderfont=new Font("Microsoft Sans Serif", 10, FontStyle.Bold);
 		public Font HeaderFont
 		{
 			set{myheaderfont=value;
@@ -295,7 +295,7 @@ namespace CalriBex
 			{
 
 				Brush text= texts;
-				Color roword =Color.Empty;
+				Color rowcolor =Color.Empty;
 
 				if (vpos>0)
 				{
@@ -307,7 +307,7 @@ namespace CalriBex
 
 				// solid row color
 				if (gr.ColorSet)
-					roword=gr.RowColor;
+					rowcolor=gr.RowColor;
 				
 				//If this the selected row switch backgound colors
 				if (gr ==this.SelectedRow)
@@ -315,15 +315,15 @@ namespace CalriBex
 					// text color inverse
 					Color c1= this.ForeColor;
 					text = new SolidBrush(Color.FromArgb(c1.ToArgb()^0xffffff));
-					if (roword!=Color.Empty)
-						roword = Color.FromArgb(roword.ToArgb()^0xffffff);
+					if (rowcolor!=Color.Empty)
+						rowcolor = Color.FromArgb(rowcolor.ToArgb()^0xffffff);
 					else
-						roword = Color.FromArgb(this.BackColor.ToArgb()^0xffffff);
+						rowcolor = Color.FromArgb(this.BackColor.ToArgb()^0xffffff);
 				}
 
 				//Fill the background with normal(or reversed selected) color
-				if (roword != Color.Empty)
-					using (Brush rowback = new SolidBrush (roword))
+				if (rowcolor != Color.Empty)
+					using (Brush rowback = new SolidBrush (rowcolor))
 					if (myshowgrids)
 						g.FillRectangle(rowback, 1, ypos+1, tw-2, trh-1);
 					else
@@ -544,23 +544,23 @@ namespace CalriBex
 			ArrayList NewRows = new ArrayList();
 			while (rows.Count>0)
 			{
-				GridRow bro =null;
-				foreach (GridRow tbro in rows)
+				GridRow first =null;
+				foreach (GridRow gr in rows)
 				{
-					if (bro==null)
+					if (first==null)
 					{
-						bro=tbro;
+						first=gr;
 						continue;
 					}
-					if (tbro.GetColumnData(SortColumn).CompareTo(bro.GetColumnData(SortColumn))<0)
-						bro=tbro;
+					if (gr.GetColumnData(SortColumn).CompareTo(first.GetColumnData(SortColumn))<0)
+						first=gr;
 				}
-				NewRows.Add(bro);
-				rows.Remove(bro);
+				NewRows.Add(first);
+				rows.Remove(first);
 			}
 
-			foreach (GridRow bro in NewRows)
-				rows.Add(bro);
+			foreach (GridRow gr in NewRows)
+				rows.Add(gr);
 			NewRows.Clear();
 			SelectedIndex=rows.IndexOf(SelectedRow);
 			this.Refresh();

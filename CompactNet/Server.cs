@@ -243,7 +243,7 @@ namespace CompactNet
 			public PacketInt(long val) {
 				myval = val;
 				bool neg = (this.myval < 0);
-				if ((Math.Abs(this.myval) <= 0x7f00)) {
+				if (Math.Abs(this.myval) <= 0x7f00) {
 					len = 2;
 					type = neg ? ItemType.ItemNegShort : ItemType.ItemShort;
 				
@@ -271,7 +271,7 @@ namespace CompactNet
 			}
 			public char GetChar {
 				get {
-					return (char)'\0';
+					return '\0';
 				}
 			}
 
