@@ -12,7 +12,7 @@ namespace Tests
 	public class ExampleTests
 	{
 		[Fact]
-		public void E1_EachWordComesBackAsARow()
+		public void EachWordComesBackAsARow()
 		{
 			int port = NetTests.FreePort();
 			Form form = Example.Program.Start(new[] { port.ToString(), "hello", "42", "-70000", "x" });

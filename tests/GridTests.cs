@@ -117,7 +117,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void G1_ShowsHeaderColumnsRowsAndGrids()
+		public void ShowsHeaderColumnsRowsAndGrids()
 		{
 			grid = new Grid(0);
 			grid.AddColumn("Two");
@@ -142,7 +142,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void G2_ClickSelectsARow()
+		public void ClickSelectsARow()
 		{
 			grid = new Grid(5);
 			grid.ClickAt(30, 10);
@@ -162,7 +162,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void G3_UpAndDownMoveTheSelection()
+		public void UpAndDownMoveTheSelection()
 		{
 			grid = new Grid(3);
 			grid.ClickRow(0);
@@ -180,7 +180,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void G4_HeaderDoubleClickSorts()
+		public void HeaderDoubleClickSorts()
 		{
 			grid = new Grid(0);
 			grid.AddColumn("Two");
@@ -197,7 +197,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void G5_DraggingABorderResizesItsColumn()
+		public void DraggingABorderResizesItsColumn()
 		{
 			grid = new Grid(1);
 			ColumnObj name = (ColumnObj)grid.Fields[0];
@@ -215,7 +215,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void G6_WheelAndBarsScroll()
+		public void WheelAndBarsScroll()
 		{
 			grid = new Grid(20);
 			grid.ScrollValue = 3;
@@ -238,7 +238,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void G7_MoveSelectedUpAndDown()
+		public void MoveSelectedUpAndDown()
 		{
 			grid = new Grid(4);
 			grid.ClickRow(1);
@@ -261,7 +261,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void G8_RemoveAndClear()
+		public void RemoveAndClear()
 		{
 			grid = new Grid(4);
 			grid.ClickRow(2);
@@ -287,7 +287,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void G9_SuspendHoldsRepaints()
+		public void SuspendHoldsRepaints()
 		{
 			grid = new Grid(0);
 			grid.SuspendUpdate();

@@ -67,7 +67,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void N1_PacketGoesOnTheWireAndBack()
+		public void PacketGoesOnTheWireAndBack()
 		{
 			Packet p = new Packet(1);
 			p.SetCommand = 7;
@@ -99,7 +99,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void N2_EachClientGetsItsOwnNumber()
+		public void EachClientGetsItsOwnNumber()
 		{
 			StartServer();
 			Peer a = new Peer(port);
@@ -112,7 +112,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void N3_ClientConnectsWithTheCallersTimer()
+		public void ClientConnectsWithTheCallersTimer()
 		{
 			StartServer();
 			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
@@ -127,7 +127,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void N4_PacketsGoBothWays()
+		public void PacketsGoBothWays()
 		{
 			StartServer();
 			Peer a = new Peer(port);
@@ -170,7 +170,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void N5_SendAllReachesEveryClient()
+		public void SendAllReachesEveryClient()
 		{
 			StartServer();
 			Peer a = new Peer(port);
@@ -183,7 +183,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void N6_ServerDropsAClientThatCloses()
+		public void ServerDropsAClientThatCloses()
 		{
 			StartServer();
 			Peer a = new Peer(port);
@@ -211,7 +211,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void N7_StopClosesClientsAndStopsListening()
+		public void StopClosesClientsAndStopsListening()
 		{
 			StartServer();
 			Peer a = new Peer(port);
